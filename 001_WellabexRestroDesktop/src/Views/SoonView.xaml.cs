@@ -1,0 +1,6 @@
+using System.Windows.Controls;
+
+namespace Wellabex.Restro.Desktop.Views
+{
+    public partial class SoonView : UserControl { public SoonView() => InitializeComponent(); }
+}
