@@ -107,8 +107,8 @@ internal sealed partial class Hub : ObservableObject
         // A short timer tries the queued bills again every half minute.
         sendTick.Tick += (_, _) => SendOffline();
         sendTick.Start();
-        Api.SignedOut += () => Ui(() => SignedOut?.Invoke());
-        Api.PlanEnded += () => Ui(() => PlanEnded?.Invoke());
+        Api.SignedOut += () => Ui(() => { Notice?.Invoke("Signed out: please sign in again."); SignedOut?.Invoke(); });
+        Api.PlanEnded += () => Ui(() => { Notice?.Invoke("The plan has ended."); PlanEnded?.Invoke(); });
 
         // When the live line comes back, whatever is queued is sent.
         Live.StateChanged += up =>

@@ -67,8 +67,8 @@ internal sealed class Printer
     {
         List<Block> b =
         [
-            new Line("PellaNor", Align.Centre, Size.Wide, Bold: true),
-            new Line("Printer test", Align.Centre, Size.Normal),
+            new Line("PellaNor", Align.Center, Size.Big, Bold: true),
+            new Line("Printer test", Align.Center, Size.Normal),
             new Rule(),
             new Pair("Printer", link.Label),
             .. link.Driver
@@ -88,7 +88,7 @@ internal sealed class Printer
                         + new string('4', 10) + new string('5', 8), Align.Left, Size.Normal),
                 }
                 : new List<Block>(),
-            new Line("₹ हिंदी বাংলা ✓ — if you can read this, it prints.", Align.Centre, Size.Normal),
+            new Line("₹ हिंदी বাংলা ✓ — if you can read this, it prints.", Align.Center, Size.Normal),
         ];
         return Send(link, b, "Printer test", 1, false, bill: false);
     }

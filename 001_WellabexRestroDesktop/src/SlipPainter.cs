@@ -80,7 +80,7 @@ internal static class SlipPainter
         var pics = lines.Select(l => l.Pic is null ? null : Paint([l.Pic], dots).picture).ToList();
         // A line's height is either its picture's height or the em times a factor; double-height
         // sizes take about twice a normal line.
-        var lines_h = lines.Select((l, i) => pics[i]?.PixelHeight ?? em * (l.Size is R.Size.Big or R.Size.Huge ? 2.1 : 1.15)).ToList();
+        var lines_h = lines.Select((l, i) => pics[i]?.PixelHeight ?? em * (l.Size is R.Size.Tall or R.Size.Big ? 2.1 : 1.15)).ToList();
         var height = Math.Max(1, (int)Math.Ceiling(lines_h.Sum() + 20));
         var drawing = new DrawingVisual();
         using (var dc = drawing.RenderOpen())
@@ -94,8 +94,8 @@ internal static class SlipPainter
                 if (pics[i] is { } pic) { dc.DrawImage(pic, new Rect(0, y, pic.PixelWidth, pic.PixelHeight)); y += lines_h[i]; continue; }
                 if (l.Text.Length > 0)
                 {
-                    var sx = l.Size == R.Size.Huge ? 2.0 : 1;
-                    var sy = l.Size is R.Size.Big or R.Size.Huge ? 2.0 : 1;
+                    var sx = l.Size == R.Size.Big ? 2.0 : 1;
+                    var sy = l.Size is R.Size.Tall or R.Size.Big ? 2.0 : 1;
                     var text = new FormattedText(l.Text, CultureInfo.InvariantCulture,
                         FlowDirection.LeftToRight, l.Bold ? MonoBold : Mono, em, Ink, 1);
                     // Align from the widened width, as the printer drew it.
@@ -211,7 +211,7 @@ internal static class SlipPainter
             room = wi - 12;
         }
         // The same gradations the thermal path prints, on the page's own points.
-        double SizeOf(R.Size s) => @base * (s == R.Size.Huge ? 1.65 : s == R.Size.Big ? 1.32 : 1);
+        double SizeOf(R.Size s) => @base * (s == R.Size.Big ? 1.65 : s == R.Size.Tall ? 1.32 : 1);
         static double LineH(double size) => size * 1.22;
         static FormattedText Ft(string t, double size, bool bold, bool muted) => new(
             t, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,

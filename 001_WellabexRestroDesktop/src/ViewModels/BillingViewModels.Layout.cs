@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Wellabex.Restro.Core.Models;
-using Wellabex.Restro.Desktop.Theme;
 
 namespace Wellabex.Restro.Desktop.ViewModels;
 

@@ -236,7 +236,7 @@ internal sealed partial class DigitalMenuVM : ObservableObject
             // 300-wide preview.
             var img = QrDesigns.Picture(Design.Style.Key, Size, Banner, Size.W);
             QrDesigns.SavePng(img, dlg.FileName);
-            ShellVM.I.Say("Saved: " + Path.GetFileName(dlg.FileName));
+            ShellVM.I.Say("Saved: " + System.IO.Path.GetFileName(dlg.FileName));
         }
         catch (Exception e) {ShellVM.I.Say("The picture was not saved: " + e.Message);}
     }

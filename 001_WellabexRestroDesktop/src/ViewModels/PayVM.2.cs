@@ -305,7 +305,7 @@ internal sealed partial class PayVM : ObservableObject
         if (!Looking || Bill is null) return;
         var o = Hub.I.Me?.Outlet; var p = Hub.I.Printer;
         var blocks = Look == "due" ? p.DueBlocks(o, Clone(Bill, Guest()), owner.Title) : p.BillBlocks(o, AsPaid(Bill), owner.Title);
-        Paper = p.Picture(blocks, Hub.I.Prefs.Bill, pos: true);
+        Paper = p.Picture(blocks, Hub.I.Prefs.Bill, bill: true);
     }
 
     /// <summary>
@@ -327,7 +327,7 @@ internal sealed partial class PayVM : ObservableObject
         {
             "cash" when cash >= b.GrandTotal => new Payment { Method = "cash", Received = cash, Change = R2(cash - b.GrandTotal) },
             "cash" => new Payment { Method = "cash" },
-            "split" when part is > 0 and < b.GrandTotal => new Payment { Method = "split",
+            "split" when part > 0 && part < b.GrandTotal => new Payment { Method = "split",
                 Splits = new() { new() { Method = "cash", Amount = R2(part) }, new() { Method = "upi", Amount = R2(b.GrandTotal - part) } } },
             "credit" => CreditPayment(b.GrandTotal),
             _ => new Payment { Method = Method },

@@ -88,7 +88,7 @@ internal sealed partial class QrOrdersVM : ObservableObject
         this.main = main;
         // Only these change kinds reload the page; any guest event reloads it too.
         Hub.I.Changed += k => { if (k is "order" or "orders" or "kot" or "ready" or "change") _ = Load(); };
-        Hub.I.Guests += _ => _ = Load();
+        Hub.I.Guests += g => _ = Load();
         // The timer runs for the life of this object but reloads only while this page is the one
         // shown.
         tick.Tick += (_, _) => { if (ReferenceEquals(main.PageVM, this)) _ = Load(); };
@@ -154,7 +154,7 @@ internal sealed partial class QrOrdersVM : ObservableObject
         // The share is shown only when all sales exceed the 0.004 threshold, so a zero total never
         // produces a percentage; the share is rounded to one decimal, e.g. 12.345 becomes 12.3.
         Numbers.Add(new Figure("Sales from the menu", Fmt.Rupees(s.Sales),
-            s.AllSales > 0.004m ? Fmt.Pct(Math.Round(s.Share, 1)) + "% of all sales (" + Fmt.Rupees(s.AllSales) + ")" : ""));
+            s.AllSales > 0.004 ? Fmt.Pct(Math.Round(s.Share, 1)) + "% of all sales (" + Fmt.Rupees(s.AllSales) + ")" : ""));
         Numbers.Add(new Figure("Dishes guests ordered", Fmt.Qty(s.GuestItems), Fmt.Rupees(s.GuestFood)));
 
         TopDishes.Clear();

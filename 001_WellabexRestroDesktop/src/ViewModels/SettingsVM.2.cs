@@ -299,7 +299,7 @@ internal sealed partial class SettingsVM : ObservableObject
 			};
 			// The picture is laid out for the bill printer's current link, which is why printer
 			// changes redraw it.
-			Preview = Hub.I.Printer.Picture(Hub.I.Printer.BillBlocks(o, t, "Table 3"), Bill.Link, compact: true);
+			Preview = Hub.I.Printer.Picture(Hub.I.Printer.BillBlocks(o, t, "Table 3"), Bill.Link, bill: true);
 		}
 		catch (Exception x) { Log.Write("bill preview", x); }
 	}

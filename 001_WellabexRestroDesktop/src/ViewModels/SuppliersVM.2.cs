@@ -171,7 +171,7 @@ internal sealed partial class SuppliersVM : ObservableObject
             // An open bill or edit form is not thrown back to the view when fresh figures arrive.
             if (Mode != "bill" && Mode != "edit") Mode = "supplier";
             Bills.Clear();
-            foreach (var b in r.Bills) Bills.Add(new SupplierBillRow(b));
+            foreach (var b in r.Bills) Bills.Add(new SupplierBillRow(b, false));
             Show();
         }
         catch (ApiException e) { ShellVM.I.Say(e.Message); }
