@@ -68,7 +68,7 @@ public static class BillMath
         var total = round ? Round(payable) : payable;
         // Zero-rate items get no slab row but still count in Taxable.
         var byRate = items.Where(x => x.Rate > 0).GroupBy(x => x.Rate).OrderBy(g => g.Key)
-            .Select(g => { var tx = R2(g.Sum(x => x.Tax)); var c = R2(tx / 2); return new RateRow { Rate = g.Key, Taxable = R2(g.Sum(x => x.Taxable)), Tax = tx, Cgst = c, Sgst = R2(tx - c) }; }).ToList();
+            .Select(g => { var tx = R2(g.Sum(x => x.Tax)); var c = R2(tx / 2); return new GstRow { Rate = g.Key, Taxable = R2(g.Sum(x => x.Taxable)), Tax = tx, Cgst = c, Sgst = R2(tx - c) }; }).ToList();
 
         return new BillTotals
         {

@@ -97,16 +97,6 @@ public sealed class GuestDues
     public List<DueBill> Bills { get; set; } = new();
 }
 
-/// <summary>One GST rate of a bill.</summary>
-public sealed class RateRow
-{
-    public double Rate { get; set; }
-    public double Taxable { get; set; }
-    public double Tax { get; set; }
-    public double Cgst { get; set; }
-    public double Sgst { get; set; }
-}
-
 /// <summary>How many records a reset would clear, by kind.</summary>
 public sealed class DataCounts
 {
@@ -171,15 +161,7 @@ public sealed class ItemsDish
     public int Bills { get; set; }
     public double AvgPrice { get; set; }
     public double Share { get; set; }
-    public List<ItemsSize> Sizes { get; set; } = new();
-}
-
-public sealed class ItemsSize
-{
-    public string Variant { get; set; } = "";
-    public double Qty { get; set; }
-    public double Amount { get; set; }
-    public int Bills { get; set; }
+    public List<DishRow> Sizes { get; set; } = new();
 }
 
 /// <summary>One order placed from the QR menu.</summary>
@@ -225,17 +207,9 @@ public sealed class QrStats
     public double Share { get; set; }
     public double GuestItems { get; set; }
     public double GuestFood { get; set; }
-    public List<QrTopDish> TopDishes { get; set; } = new();
+    public List<DishRow> TopDishes { get; set; } = new();
     public List<QrHour> ByHour { get; set; } = new();
     public List<QrPlace> Places { get; set; } = new();
-}
-
-public sealed class QrTopDish
-{
-    public string Name { get; set; } = "";
-    public string Variant { get; set; } = "";
-    public double Qty { get; set; }
-    public double Amount { get; set; }
 }
 
 public sealed class QrHour

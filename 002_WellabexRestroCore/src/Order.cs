@@ -87,7 +87,7 @@ public sealed class BillTotals
     public string At { get; set; }
     public double Food { get; set; }
     public string Mode { get; set; } = "none";
-    public List<RateRow> ByRate { get; set; } = new();
+    public List<GstRow> ByRate { get; set; } = new();
     public double Discount { get; set; }
     public string DiscountKind { get; set; } = "";
     /// <summary>

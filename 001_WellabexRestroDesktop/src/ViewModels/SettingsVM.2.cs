@@ -278,7 +278,7 @@ internal sealed partial class SettingsVM : ObservableObject
 			{
 				Food = 560, Taxable = 560, Mode = o.GstMode,
 				Tax = o.GstMode == "exclusive" ? 28 : 0,
-				ByRate = [new RateRow { Rate = 5, Taxable = 560, Tax = 28, Cgst = 14, Sgst = 14 }],
+				ByRate = [new GstRow { Rate = 5, Taxable = 560, Tax = 28, Cgst = 14, Sgst = 14 }],
 				Cgst = o.GstMode == "exclusive" ? 14 : 0,
 				Sgst = o.GstMode == "exclusive" ? 14 : 0,
 				GrandTotal = o.GstMode == "exclusive" ? 588 : 560,
