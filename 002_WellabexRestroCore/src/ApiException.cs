@@ -16,6 +16,8 @@ public sealed class ApiException : Exception
     public int Code { get; }
     /// <summary>The line is down: nothing reached the server.</summary>
     public bool Offline { get; }
+    /// <summary>The server had a bad moment (5xx) or asked for a wait (429): nothing was decided.</summary>
+    public bool Passing => Code >= 500 || Code == 429;
     /// <summary>The server's own code for the fault, such as "BAD_PASSWORD"; empty when it gave none.</summary>
     public string Why { get; } = "";
 }

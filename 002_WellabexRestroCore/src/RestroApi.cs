@@ -140,7 +140,7 @@ public sealed class RestroApi
                 var a = await Send<TokenAnswer>(HttpMethod.Post, "auth/refresh", new { refreshToken = refresh }, auth: false);
                 if (!string.IsNullOrEmpty(a.AccessToken)) { tokens.Save(a.AccessToken, a.RefreshToken ?? refresh); return true; }
             }
-            catch (ApiException e) when (e.Offline) { return false; }   // the line, not the tokens
+            catch (ApiException e) when (e.Offline || e.Passing) { return false; }   // the line or the server, not the tokens
             catch (ApiException) { }
         if (tokens.Access == used && signedOutFor != used)
         {
@@ -243,8 +243,12 @@ public sealed class RestroApi
 
     public async Task<Today> GetToday() => (await Get<TodayAnswer>("restro/today")).Today;
 
-    /// <summary>Creates the first outlet or changes this one: the server tells them apart by the id.</summary>
-    public async Task<Me> SaveOutlet(Outlet outlet) => Must((await Put<MeAnswer>("restro/outlet", outlet)).Me);
+    /// <summary>
+    /// Creates the first outlet or changes this one: the server tells them apart by the id. Only the
+    /// profile the forms hold is sent; the rest of the outlet stays as the server has it.
+    /// </summary>
+    public async Task<Me> SaveOutlet(Outlet o) => Must((await Put<MeAnswer>("restro/outlet",
+        new { o.Id, o.Name, o.Type, o.TablesCount, o.Gstin, o.Fssai, o.Address, o.Phone, o.GstMode, o.GstRate, o.ServiceChargePct })).Me);
 
     public async Task<Me> SaveUpi(string upi, string upiName) =>
         Must((await Put<MeAnswer>("restro/outlet/settings", new { upi, upiName })).Me);
@@ -335,7 +339,8 @@ public sealed class RestroApi
 
     public Task<HistoryPage> History(BillFilter filter, int page) => Get<HistoryPage>($"restro/history?{filter.Query()}&page={page}");
 
-    public Task<ExportAnswer> ExportBills(BillFilter filter) => Get<ExportAnswer>($"restro/history/export?{filter.Query()}");
+    /// <summary>The span's bills from the history, in one answer of up to 20,000.</summary>
+    public Task<ExportAnswer> ExportBills(BillFilter filter) => Get<ExportAnswer>($"restro/history?{filter.Query()}&page=0&limit=20000");
 
     public Task SetPayment(string id, string method, List<SplitPart>? splits) => Put($"restro/bills/{E(id)}/payment", new { method, splits });
 
@@ -372,8 +377,12 @@ public sealed class RestroApi
 
     public Task DeleteCategory(string id) => Delete($"restro/menu/categories/{E(id)}");
 
-    public async Task<Dish> SaveDish(string? id, Dish dish) =>
-        Must((id == null ? await Post<DishAnswer>("restro/menu/items", dish) : await Put<DishAnswer>($"restro/menu/items/{E(id)}", dish)).Item);
+    /// <summary>Only what the dish form holds is sent: the photo, recipes, station and order stay as they are.</summary>
+    public async Task<Dish> SaveDish(string? id, Dish d)
+    {
+        var body = new { d.Name, d.Price, d.Category, d.Veg, d.Desc, d.Available, d.Variants, d.Addons };
+        return Must((id == null ? await Post<DishAnswer>("restro/menu/items", body) : await Put<DishAnswer>($"restro/menu/items/{E(id)}", body)).Item);
+    }
 
     /// <summary>A null size is the dish's own recipe.</summary>
     public async Task<Dish> SaveRecipe(string dishId, List<RecipeLine> lines, string? size) =>

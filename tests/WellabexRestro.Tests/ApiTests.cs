@@ -74,6 +74,9 @@ public sealed class ApiTests
         var h = await Api().History(new BillFilter("2026-11-05", "2026-11-05"), 0);
         Assert.Equal((8, "RB0042", false), (h.Bills.Count, h.Bills[0].BillNo, h.More));
         Assert.Equal(2, h.Bills[5].Splits.Count);
+        // The export reads the same history, the span in one answer.
+        var x = await Api().ExportBills(new BillFilter("2026-11-01", "2026-11-05"));
+        Assert.Equal((8, "RB0042", false), (x.Bills.Count, x.Bills[0].BillNo, x.More));
     }
 
     [Fact]
@@ -224,6 +227,47 @@ public sealed class ApiTests
         var sent = await api.SendOfflineBill(b);
         book.Sent(b.ClientRef, sent);
         Assert.Equal(("RB0043", 0), (sent.BillNo, book.Count().Waiting));
+    }
+
+    /// <summary>The demo server, with the paths given answered by their status alone, and the last body sent to each path kept.</summary>
+    private sealed class Scripted(params (string Path, HttpStatusCode Status)[] answers) : DelegatingHandler(new DemoServer())
+    {
+        public readonly ConcurrentDictionary<string, string> Bodies = new();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+        {
+            var path = r.RequestUri!.AbsolutePath;
+            if (r.Content != null) Bodies[path] = await r.Content.ReadAsStringAsync(ct);
+            foreach (var (p, status) in answers)
+                if (path.EndsWith(p)) return new HttpResponseMessage(status);
+            return await base.SendAsync(r, ct);
+        }
+    }
+
+    [Fact]
+    public async Task RenewalSignsOutOnlyWhenRefused()
+    {
+        foreach (var (refresh, signsOut) in new[] { (HttpStatusCode.ServiceUnavailable, false), (HttpStatusCode.TooManyRequests, false), (HttpStatusCode.BadRequest, true) })
+        {
+            var api = Api(new Scripted(("/restro/me", HttpStatusCode.Unauthorized), ("/auth/refresh", refresh)));
+            var signedOut = false;
+            api.SignedOut += () => signedOut = true;
+            Assert.Equal(401, (await Assert.ThrowsAsync<ApiException>(api.GetMe)).Code);
+            Assert.Equal(signsOut, signedOut);
+        }
+    }
+
+    [Fact]
+    public async Task SavesSendOnlyWhatTheFormsHold()
+    {
+        var h = new Scripted();
+        var api = Api(h);
+        static string Keys(string body) => string.Join(",", System.Text.Json.Nodes.JsonNode.Parse(body)!.AsObject().Select(p => p.Key));
+
+        Assert.Equal(12, (await api.SaveOutlet(new Outlet { Id = "o1", Name = "Spice Route", TablesCount = 12 })).Outlet!.TablesCount);
+        Assert.Equal("id,name,type,tablesCount,gstin,fssai,address,phone,gstMode,gstRate,serviceChargePct", Keys(h.Bodies["/api/restro/outlet"]));
+        await api.SaveDish("d1", new Dish { Name = "Paneer Tikka", Price = 260 });
+        Assert.Equal("name,price,category,veg,desc,available,variants,addons", Keys(h.Bodies["/api/restro/menu/items/d1"]));
     }
 
     /// <summary>The demo server, with restro/pulse answered from a script.</summary>

@@ -664,12 +664,15 @@ internal sealed partial class ReportsVM : ObservableObject
 
     void FillExpenses(ExpensesAnswer x)
     {
-        // The kinds first, so a new entry opens on the last of the kinds that are in use.
+        // The kinds first, so a new entry opens on the last of the kinds that are in use. Clearing
+        // them makes the kind box write null back, so the kind picked is taken before and put back.
+        var picked = ExKind;
         ExpenseKinds.Clear();
         foreach (var k in x.Kinds)
         {
             ExpenseKinds.Add(k);
         }
+        ExKind = picked;
         // The kind picked for the entry is kept while it is still in the list; otherwise it falls
         // back to the last kind, or "other" when the answer has no kinds.
         if (ExpenseKinds.All(k => k.Key != ExKind))

@@ -384,7 +384,7 @@ internal sealed partial class SettingsVM : ObservableObject
 			Me me = await Hub.I.Api.SaveUpi(v, UpiName.Trim());
 			// Both holders of Me get the server's answer, so the bill and the pay screen see the
 			// new QR.
-			Hub.I.Me = me;
+			Hub.I.Keep(me);
 			main.Me = me;
 			UpiStatus = v.Length == 0 ? "UPI ID removed: bills print without a QR." : "Saved — bills and the pay screen show this QR.";
 		}
@@ -506,8 +506,8 @@ internal sealed partial class SettingsVM : ObservableObject
 		try
 		{
 			int was = o.TablesCount;
-			// The whole outlet is sent with only the table count changed, so its other details are
-			// written back as they were read.
+			// The profile is sent with only the table count changed, so its details are written
+			// back as they were read; the rest of the outlet is not sent.
 			Me me = await Hub.I.Api.SaveOutlet(new Outlet
 			{
 				Id = o.Id, Name = o.Name, Type = o.Type, TablesCount = n,

@@ -63,7 +63,7 @@ internal sealed partial class SetupVM : ObservableObject
                 GstRate = 5,
                 Gstin = Gstin.Trim().ToUpperInvariant(),
             });
-            Hub.I.Me = me;
+            Hub.I.Keep(me);
             ShellVM.I.Route(me);
         }
         catch (ApiException e) { Error = e.Message; }

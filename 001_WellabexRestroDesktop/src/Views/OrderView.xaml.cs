@@ -34,6 +34,8 @@ public partial class OrderView : UserControl
             // going somewhere on purpose.
             if (IsVisible && !searchBox.IsKeyboardFocusWithin) searchBox.Focus();
         }, System.Windows.Threading.DispatcherPriority.Input);
+        // The name sheet takes the typing, so the name does not filter the dishes.
+        nameSheet.IsVisibleChanged += (_, e) => { if (e.NewValue is true) Later("nameBox"); };
         // Fit the grid to the width it's actually given.
         dishScroll.SizeChanged += (_, e) => Fit(e.NewSize.Width);
         // SizeChanged alone misses a new view model or a view shown again at the same width, so
@@ -203,6 +205,14 @@ public partial class OrderView : UserControl
                     sheet.Step(1);
                     return;
             }
+        }
+
+        // Enter on the line sheet saves, whichever of its buttons has the focus.
+        if (key == Key.Enter && vm.Editing is not null && !alt && !ctrl)
+        {
+            e.Handled = true;
+            await vm.SaveLineCommand.ExecuteAsync(null);
+            return;
         }
 
         // No modal is up from here, so the keyboard belongs to the table.
