@@ -24,8 +24,14 @@ public partial class App : Application
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             Hub.Init(new DemoServer());
             // Queued on the dispatcher so it starts once startup returns. The number Shots.Run
-            // gives back becomes the process exit code.
-            Dispatcher.InvokeAsync(async () => Shutdown(await Shots.Run(ShotsDir)));
+            // gives back becomes the process exit code; a run that throws still ends it, with 1.
+            Dispatcher.InvokeAsync(async () =>
+            {
+                var code = 1;
+                try { code = await Shots.Run(ShotsDir); }
+                catch (Exception ex) { Log.Write("shots", ex); }
+                Shutdown(code);
+            });
             return;
         }
 

@@ -234,7 +234,7 @@ internal sealed class DemoServer : HttpMessageHandler
             {
                 name = edited.name; zone = edited.zone; seats = edited.seats;
             }
-            sb.Append($"{{\"id\":\"t{n}\",\"no\":{n},\"name\":\"{name}\",\"seats\":{seats},\"zone\":\"{zone}\"{order}}}");
+            sb.Append($"{{\"id\":\"t{n}\",\"no\":{n},\"name\":{JsonValue.Create(name).ToJsonString()},\"seats\":{seats},\"zone\":{JsonValue.Create(zone).ToJsonString()}{order}}}");
         }
         return sb.Append("]}").ToString();
     }
@@ -433,7 +433,7 @@ internal sealed class DemoServer : HttpMessageHandler
         {
             if (n > 1) sb.Append(',');
             string name = Edits.TryGetValue($"t{n}", out var e) ? e.name : "";
-            sb.Append($"{{\"id\":\"t{n}\",\"no\":{n},\"name\":\"{name}\",\"url\":\"https://wellabex.example/m/spice-route?t=k{n:00}x\"}}");
+            sb.Append($"{{\"id\":\"t{n}\",\"no\":{n},\"name\":{JsonValue.Create(name).ToJsonString()},\"url\":\"https://wellabex.example/m/spice-route?t=k{n:00}x\"}}");
         }
         return sb.Append("]}").ToString();
     }

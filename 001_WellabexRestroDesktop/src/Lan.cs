@@ -16,7 +16,8 @@ internal static class Lan
 {
     public static async Task Send(string host, int port, byte[] bytes)
     {
-        // The connect is cut off by the token after 4 s; the 8 s SendTimeout covers only writes.
+        // The connect is cut off by the token after 4 s; the writes by their own after 8 s, since
+        // SendTimeout does not reach asynchronous writes.
         using var client = new TcpClient { NoDelay = true, SendTimeout = 8000 };
         using var cts = new CancellationTokenSource(4000);
         try { await client.ConnectAsync(host.Trim(), port, cts.Token); }
@@ -24,8 +25,9 @@ internal static class Lan
         await using var net = client.GetStream();
         // A short pause after the flush lets the last bytes leave before
         // the connection is closed.
-        await net.WriteAsync(bytes);
-        await net.FlushAsync();
+        using var slow = new CancellationTokenSource(8000);
+        try { await net.WriteAsync(bytes, slow.Token); await net.FlushAsync(slow.Token); }
+        catch (OperationCanceledException) { throw new PrintError($"The printer at {host} stopped taking the slip. Check its paper."); }
         // Leaving out this delay can cut off the end of the job when the socket closes.
         await Task.Delay(150);
     }

@@ -72,9 +72,9 @@ public sealed class OfflineOrders
         return new OfflineState();
     }
 
-    private void Save()
+    private bool Save()
     {
-        if (file == null) return;
+        if (file == null) return true;
         try
         {
             // Written to a side file and then moved over the real one, so a crash mid-write leaves
@@ -82,11 +82,18 @@ public sealed class OfflineOrders
             var tmp = file + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(st, Opts));
             File.Move(tmp, file, overwrite: true);
+            return true;
         }
-        catch { }
+        catch { return false; }
     }
 
-    private void Done() { Save(); Changed?.Invoke(); }
+    /// <summary>A change the file could not take is refused to the caller, so no bill is believed kept that a restart would lose.</summary>
+    private void Done()
+    {
+        var kept = Save();
+        Changed?.Invoke();
+        if (!kept) throw new ApiException(0, "The offline order book could not be written on this PC. Check the disk and try again.");
+    }
 
     /// <summary>
     /// Deep copy through JSON, so callers never hold live objects that could change outside the
@@ -96,7 +103,7 @@ public sealed class OfflineOrders
 
     // ---- Held orders and their lines ----
 
-    public IReadOnlyList<OutboxBill> Waiting { get { lock (gate) return [.. st.Outbox]; } }
+    public IReadOnlyList<OutboxBill> Waiting { get { lock (gate) return [.. st.Outbox.Select(Copy)]; } }
     public int OpenCount { get { lock (gate) return st.Open.Count; } }
     public string LastBillNo { get { lock (gate) return st.LastBillNo; } }
 

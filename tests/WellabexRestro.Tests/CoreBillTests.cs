@@ -307,7 +307,10 @@ public class CoreBillTests
             var again = Book(new Outlet(), file: file);
             Assert.Equal(("Rahul", 2), (again.Get(held.Id).Label, again.Get(held.Id).No));
             Assert.Equal(("RB0001", "RB0001"), (Assert.Single(again.Waiting).BillNo, again.LastBillNo));
+            var id = Order(again);
+            Directory.CreateDirectory(file + ".tmp");                  // the file can no longer be written
+            Assert.Contains("could not be written", Assert.Throws<ApiException>(() => Pay(again, id, Cash())).Message);
         }
-        finally { File.Delete(file); }
+        finally { File.Delete(file); Directory.Delete(file + ".tmp"); }
     }
 }

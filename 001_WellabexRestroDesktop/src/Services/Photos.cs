@@ -6,15 +6,15 @@ using System.Windows.Media.Imaging;
 namespace Wellabex.Restro.Desktop.Services;
 
 /// <summary>Shrink a photo before it is sent. Whatever is picked, it ends
-/// up no bigger than 550 KB and rotated correctly, so the page and the
+/// up no bigger than 450 KB and rotated correctly, so the page and the
 /// phone app never have to work that out.</summary>
 internal static class Photos
 {
     private const int Side = 1080;   // longest edge, enough for a square crop
     // The API caps a photo at 600 KB once it is turned back into text, and the
-    // text is about a third bigger, so the picture itself must stay well under
-    // that. 550 KB is safe; larger and a busy photo is refused at the door.
-    private const int Limit = 563200;
+    // text is a third bigger, so the picture itself must stay at 450 KB or
+    // under; larger and a busy photo is refused at the door.
+    private const int Limit = 460800;
 
     /// <summary>Re-draws the picture smaller and with its rotation taken
     /// into account, so every photo is the same way up.</summary>

@@ -30,6 +30,8 @@ internal sealed partial class BillsVM : ObservableObject {
     [ObservableProperty] string reason = "";
 
     BillTotals? bill;
+    /// <summary>Counts the loads, so only the latest one fills the list.</summary>
+    int loads;
 
     public BillsVM(MainVM main) {
         this.main = main;
@@ -53,6 +55,7 @@ internal sealed partial class BillsVM : ObservableObject {
 
     [RelayCommand]
     public async Task Load() {
+        int mine = ++loads;
         Loading = true;
         try {
             // The same day is both the start and the end of the filter.
@@ -60,6 +63,8 @@ internal sealed partial class BillsVM : ObservableObject {
             var rows = new List<BillRow>();
             for (int page = 0; ; ) {
                 HistoryPage h = await Hub.I.Api.History(new BillFilter(d, d), page);
+                // A newer load (another day, or a fresh change) has begun: this one's answer is stale.
+                if (mine != loads) return;
                 rows.AddRange(h.Bills);
                 // Stops when the server reports no more pages, and after 20 pages at most.
                 if (!h.More || ++page >= 20) break;
@@ -83,8 +88,8 @@ internal sealed partial class BillsVM : ObservableObject {
 
             Error = "";
             Show();
-        } catch (ApiException e) { Error = e.Message; }
-        finally { Loading = false; }
+        } catch (ApiException e) { if (mine == loads) Error = e.Message; }
+        finally { if (mine == loads) Loading = false; }
     }
 
     void Show() {
@@ -106,18 +111,21 @@ internal sealed partial class BillsVM : ObservableObject {
         // Clear the previous bill's paper, message and cancel prompt before the await, so a slow
         // fetch never shows them against the new pick.
         Paper = null;
+        bill = null;
         Status = "";
         Voiding = false;
         try {
             // Ask for this bill itself and its stored paper comes back whole.
             Order o = await Hub.I.Api.GetOrder(b.Row.Id);
+            // Another bill was picked while this one was asked for: its answer is not shown.
+            if (!ReferenceEquals(Picked, b)) return;
             // Kept for Print, which sends this stored paper again rather than rebuilding it from
             // the current order.
             bill = o.Bill;
             if (bill == null) { Status = "This bill's paper is not on the server."; return; }
             Paper = Hub.I.Printer.Picture(
                 Hub.I.Printer.BillBlocks(Hub.I.Me?.Outlet, bill, o.Title), Hub.I.Prefs.Bill, true);
-        } catch (ApiException e) { Status = e.Message; }
+        } catch (ApiException e) { if (ReferenceEquals(Picked, b)) Status = e.Message; }
     }
 
     /// Jump straight to a bill -- given its number and its day.
@@ -130,9 +138,9 @@ internal sealed partial class BillsVM : ObservableObject {
         }
         await Load();
         Search = billNo;
-        // Setting Search has already filtered Bills synchronously, so the first entry is the first
-        // match for the number.
-        if (Bills.FirstOrDefault() is { } b) await Pick(b);
+        // Setting Search has already filtered Bills synchronously; of its matches, the bill with
+        // exactly this number is picked, not one whose number merely contains it.
+        if (Bills.FirstOrDefault(x => string.Equals(x.No, billNo, StringComparison.OrdinalIgnoreCase)) is { } b) await Pick(b);
     }
 
     /// Move to the previous or the next bill of the day.
@@ -177,8 +185,11 @@ internal sealed partial class BillsVM : ObservableObject {
         try {
             await Hub.I.Api.VoidBill(Picked.Row.Id, Reason.Trim());
             Voiding = false;
-            Status = "Cancelled.";
+            // As after a payment, the bill is picked again from the fresh list, so it is seen cancelled.
+            string keep = Picked.Row.Id;
             await Load();
+            await Pick(all.FirstOrDefault(x => x.Row.Id == keep));
+            Status = "Cancelled.";
         } catch (ApiException e) { Status = e.Message; }
     }
 }

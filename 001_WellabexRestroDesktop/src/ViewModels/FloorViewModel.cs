@@ -81,7 +81,8 @@ internal sealed partial class FloorVM : ObservableObject
     {
         // Pushes, the 30-second timer and manual refresh can all arrive together; while one load
         // is in flight the rest are dropped rather than queued.
-        if (Loading) return;
+        if (fetching) return;
+        fetching = true;
         // A refresh under a populated board stays quiet: the cards move where the till already
         // is and the head counter turns over. The bar only earns its place on the empty board.
         Loading = all.Count == 0;
@@ -109,8 +110,11 @@ internal sealed partial class FloorVM : ObservableObject
             OnPropertyChanged(nameof(Head));
         }
         catch (ApiException e) { if (all.Count == 0) Error = e.Message; }
-        finally { Loading = false; }
+        finally { Loading = false; fetching = false; }
     }
+
+    /// <summary>A load is in flight, whether or not the bar shows it.</summary>
+    bool fetching;
 
     partial void OnZoneChanged(string value) => Show();
 

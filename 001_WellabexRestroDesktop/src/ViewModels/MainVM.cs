@@ -45,9 +45,9 @@ internal sealed partial class MainVM : ObservableObject {
 		// A kitchen login lands on the kitchen page; every other role starts on the floor.
 		Go(me.Role == "kitchen" ? "kitchen" : "floor");
 		// A KOT coming in while this page is open is read at once, not on the next 45 sec tick.
-		Hub.I.Changed += kind => { if (kind is "order" or "kot" or "orders" or "change") LoadToday(); };
+		Hub.I.Changed += OnHubChanged;
 		// LoadToday fills Today and then says Changed: without this line the page has to wait for either one of those words or the next tick.
-		Hub.I.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Hub.Today)) Words(); };
+		Hub.I.PropertyChanged += OnHubProperty;
 		tick.Tick += (_, _) => LoadToday();
 		tick.Start();
 		LoadToday();
@@ -55,6 +55,9 @@ internal sealed partial class MainVM : ObservableObject {
 		Hub.I.LoadMenu().ContinueWith(_ => { }, TaskScheduler.Default);
 		Updater.Start();
 	}
+
+	void OnHubChanged(string kind) { if (kind is "order" or "kot" or "orders" or "change") LoadToday(); }
+	void OnHubProperty(object? _, System.ComponentModel.PropertyChangedEventArgs e) { if (e.PropertyName == nameof(Hub.Today)) Words(); }
 
 	/// <summary>The page was left alone for a day or two and the plan, a partner, or what the login is allowed may have changed.</summary>
 	public void Refresh(Me m) { Me = m; }
@@ -285,8 +288,11 @@ internal sealed partial class MainVM : ObservableObject {
 
 	[RelayCommand]
 	async Task SignOut() {
-		// The timer stops first so no tick loads today's sales across the sign-out.
+		// The timer stops first so no tick loads today's sales across the sign-out, and the hub lets
+		// go of this screen, which the next login replaces.
 		tick.Stop();
+		Hub.I.Changed -= OnHubChanged;
+		Hub.I.PropertyChanged -= OnHubProperty;
 		await Hub.I.SignOut();
 		ShellVM.I.Screen = new SignInVM { Note = "Signed out." };
 	}

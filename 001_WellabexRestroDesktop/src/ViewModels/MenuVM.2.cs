@@ -252,6 +252,8 @@ internal sealed partial class MenuVM : ObservableObject
         // The snapshot taken at the end of Load is the saved state; any field, size, add-on, photo
         // choice or recipe row that differs from it counts as unsaved.
         if (!Open || Snapshot() == snapshot) return true;
+        // A save still running would load its dish over the next one, so the form waits for it.
+        if (Saving) return false;
         var name = DName.Trim().Length > 0 ? DName.Trim() : "this dish";
         var answer = MessageBox.Show($"Save the changes to {name} first?", "Changes not saved",
             MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
@@ -526,7 +528,7 @@ internal sealed partial class MenuVM : ObservableObject
             else if (dropPhoto && serverImage.Length > 0)
             {
                 try { saved = await Hub.I.Api.DropDishPhoto(saved.Id); }
-                catch (ApiException) { }
+                catch (ApiException ex) { note = "Dish saved. The photo was not taken off: " + ex.Message; }
             }
             await Hub.I.LoadMenu();
             // The reloaded menu's copy is preferred; the saved reply is used if the reload does

@@ -21,9 +21,9 @@ namespace Wellabex.Restro.Desktop.ViewModels
             // Zero or negative quantities show as an empty box. Others are rounded to three
             // decimals, e.g. 1.23456 becomes 1.235.
             this.qty = qty > 0 ? Fmt.Qty(Math.Round(qty, 3)) : "";
-            // A unit outside the stock's list is replaced by StockUnits.Plate(keptIn), so the row
-            // never keeps a unit the stock can't be measured in.
-            this.unit = Units.Contains(unit) ? unit : StockUnits.Plate(keptIn);
+            // The recipe's own unit is kept, so its quantity keeps its meaning; only a row with no
+            // unit takes StockUnits.Plate(keptIn).
+            this.unit = string.IsNullOrEmpty(unit) ? StockUnits.Plate(keptIn) : unit;
             // Append the chosen unit when Units lacks it, so the unit picker always contains the
             // row's current value.
             if (Array.IndexOf(Units, this.unit) < 0)

@@ -132,7 +132,7 @@ sealed partial class OrderVM : ObservableObject
         Cart.CollectionChanged += delegate { CartMoved(); };
         Hub.I.Changed += OnChanged;
         // The menu loads after the page opens; until it does the tiles stay empty.
-        Hub.I.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Hub.Menu)) FillMenu(); };
+        Hub.I.PropertyChanged += OnHub;
         // The poll every 20 seconds catches changes the hub may not report; it runs until Closing
         // stops it.
         tick.Tick += delegate { Reload(); };
@@ -146,7 +146,10 @@ sealed partial class OrderVM : ObservableObject
     {
         tick.Stop();
         Hub.I.Changed -= OnChanged;
+        Hub.I.PropertyChanged -= OnHub;
     }
+
+    void OnHub(object? _, System.ComponentModel.PropertyChangedEventArgs e) { if (e.PropertyName == nameof(Hub.Menu)) FillMenu(); }
 
     // The hub says when orders or their slips change, here or on another till.
     void OnChanged(string kind)
@@ -396,12 +399,16 @@ sealed partial class OrderVM : ObservableObject
         Sending = true;
         try
         {
-            var added = await Hub.I.Api.AddItems(OrderId, Cart.Select(c => c.Line).ToList(), kot);
+            var sent = Cart.Select(c => (Row: c, c.Line)).ToList();
+            var added = await Hub.I.Api.AddItems(OrderId, sent.Select(s => s.Line).ToList(), kot);
             Hub.I.Pulse.Mine(added.Kots);
             if (added.Order is not null) Show(added.Order);
-            // The cart is cleared only after the server has taken the lines; on an ApiException it
-            // stays as it was, so nothing typed is lost and a retry sends it again.
-            Cart.Clear();
+            // The cart gives up only what the server has taken; on an ApiException it stays as it
+            // was, so nothing typed is lost and a retry sends it again. A dish tapped during the
+            // upload stays for the next send.
+            foreach (var (row, line) in sent)
+                if (row.Line.Qty > line.Qty && Cart.Contains(row)) row.Line = row.Line with { Qty = row.Line.Qty - line.Qty };
+                else Cart.Remove(row);
             CartMoved();
             // Printing is not awaited: the Sending flag is already cleared by the finally, and a
             // slow or failing printer does not hold up the till.

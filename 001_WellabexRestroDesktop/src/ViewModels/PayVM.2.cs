@@ -284,7 +284,8 @@ internal sealed partial class PayVM : ObservableObject
         {
             if (await owner.BeforeBill())
             {
-                await Quote(); shown = Bill is not null;
+                // A failed quote keeps the earlier Bill but says so in Error; that old bill is not shown.
+                await Quote(); shown = Bill is not null && Error.Length == 0;
                 if (shown) { Look = what; Paint(); }
             }
         }

@@ -292,11 +292,13 @@ internal sealed partial class ReportsVM : ObservableObject
                         // when the login may see the accounts.
                         var r = await Hub.I.Api.Report(From, To, false);
                         // The GST tab makes three calls one after another; each fills its own part
-                        // only while this load is still the latest.
-                        if (mine == loadNo)
+                        // only while this load is still the latest, and an older load stops here,
+                        // before it clears anything a newer one filled.
+                        if (mine != loadNo)
                         {
-                            FillReport(r);
+                            break;
                         }
+                        FillReport(r);
                         // Cleared before the accounts call, so a login that cannot see the
                         // accounts, or a failed call, never keeps the credit figures of an earlier
                         // span.
@@ -1084,6 +1086,12 @@ internal sealed partial class ReportsVM : ObservableObject
         }
         catch (ApiException ex)
         {
+            // The page that did not come is asked for again next time, unless a new load has
+            // already started over from the first.
+            if (auditPage > 0)
+            {
+                auditPage--;
+            }
             AuditSaid = ex.Message;
         }
         finally

@@ -34,6 +34,8 @@ internal sealed partial class SuppliersVM : ObservableObject
     public ObservableCollection<SupplierRow> Rows { get; } = new();
     public ObservableCollection<SupplierBillRow> Bills { get; } = new();
     public ObservableCollection<SupplierBillRow> Purchases { get; } = new();
+    // The purchase last picked, so stepping goes on from it.
+    SupplierBillRow? pickedBill;
     List<SupplierRow> all = new();
     // The stock list, fetched when a bill is started.
     internal List<StockItem> StockItems { get; private set; } = new();
@@ -154,6 +156,7 @@ internal sealed partial class SuppliersVM : ObservableObject
     async Task PickBill(SupplierBillRow? b)
     {
         if (b is null || b.Bill.SupplierId.Length == 0) return; // a bill with no supplier has nothing to open
+        pickedBill = b;
         await Open(b.Bill.SupplierId);
     }
 
@@ -464,9 +467,10 @@ internal sealed partial class SuppliersVM : ObservableObject
         if (OnPurchases)
         {
             if (Purchases.Count == 0) return;
-            // In purchases the selection is the first bill from the shown supplier. Stepping moves
-            // from that bill, not from the supplier.
-            var i = Item is null ? -1 : Purchases.ToList().FindIndex(b => b.Bill.SupplierId == Item.Id);
+            // In purchases the selection is the bill last picked while it is from the shown supplier,
+            // else that supplier's first bill. Stepping moves from that bill, not from the supplier.
+            var i = Item is null ? -1 : pickedBill?.Bill.SupplierId == Item.Id && Purchases.Contains(pickedBill) ? Purchases.IndexOf(pickedBill)
+                : Purchases.ToList().FindIndex(b => b.Bill.SupplierId == Item.Id);
             // With nothing found the first row is picked, whatever the direction.
             var j = Math.Clamp(i < 0 ? 0 : i + by, 0, Purchases.Count - 1);
             await PickBill(Purchases[j]);

@@ -74,9 +74,9 @@ namespace Wellabex.Restro.Desktop.Views
             PreviewTextInput += (_, e) =>
             {
                 if (e.Text.Length == 0 || !char.IsLetter(e.Text[0])) return;
-                // Combo boxes are also skipped here because they use typed letters to jump between
-                // their own items.
-                if (Keyboard.FocusedElement is TextBox or ComboBox) return;
+                // Combo boxes, and the items of an open one, are also skipped here because they use
+                // typed letters to jump between their own items.
+                if (Keyboard.FocusedElement is TextBox or ComboBox or ComboBoxItem) return;
                 e.Handled = true;
                 menuSearch.Text += e.Text;
                 menuSearch.Focus();

@@ -334,7 +334,8 @@ public partial class OrderView : UserControl
                 e.Handled = true;
                 if (pay is not null) await pay.SettleQuietCommand.ExecuteAsync(null);
                 return;
-            case Key.F4:
+            // Alt+F4 is left to the window, which closes.
+            case Key.F4 when !alt:
                 e.Handled = true;
                 await vm.Bill();
                 return;
