@@ -50,13 +50,13 @@ public static class BillMath
         foreach (var x in items) { x.Net = x.Value * keep; x.Ex = mode == "inclusive" && x.Rate > 0 ? x.Net * 100 / (100 + x.Rate) : x.Net; }
         var ex = items.Sum(x => x.Ex);
         // Service is clamped to 0–20 percent of the pre-tax amount.
-        var plate = Math.Min(20, Math.Max(0, servicePct));
-        var service = ex * plate / 100;
+        var pct = Math.Min(20, Math.Max(0, servicePct));
+        var service = ex * pct / 100;
         // Scales each item so service is taxed at that item's own rate: 1000 with 10% service
         // gives a factor of 1.1.
-        var cover = ex > 0 ? (ex + service) / ex : 1;
+        var scale = ex > 0 ? (ex + service) / ex : 1;
 
-        foreach (var x in items) { x.Taxable = x.Ex * cover; x.Tax = x.Taxable * x.Rate / 100; }
+        foreach (var x in items) { x.Taxable = x.Ex * scale; x.Tax = x.Taxable * x.Rate / 100; }
         var taxable = R2(items.Sum(x => x.Taxable));
         var tax = R2(items.Sum(x => x.Tax));
         // CGST takes the rounded half and SGST takes the rest, so the two always add up to the
@@ -74,7 +74,7 @@ public static class BillMath
         {
             Mode = mode, Food = R2(food), Discount = R2(disc),
             DiscountKind = dVal > 0 ? discountKind == "pct" ? "pct" : "amt" : "",
-            DiscountValue = dVal > 0 ? R2(dVal) : 0, ServicePct = plate, ServiceCharge = R2(service),
+            DiscountValue = dVal > 0 ? R2(dVal) : 0, ServicePct = pct, ServiceCharge = R2(service),
             Taxable = taxable, Tax = tax, Cgst = half, Sgst = R2(tax - half),
             RoundOff = R2(total - payable), GrandTotal = R2(total), ByRate = byRate,
         };

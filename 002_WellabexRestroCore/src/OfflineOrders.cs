@@ -456,7 +456,7 @@ public sealed class OfflineOrders
             else
                 paid = new Payment { Method = method, Splits = splits, Received = received, Change = change };
 
-            var now_ = Fmt.NowIso();
+            var billedAt = Fmt.NowIso();
             // The number is taken only once every check has passed, so a refused bill uses none.
             var billNo = NextBillNo();
 
@@ -464,7 +464,7 @@ public sealed class OfflineOrders
             totals.Payment = paid;
             totals.Customer = cust;
             totals.By = who;
-            totals.At = now_;
+            totals.At = billedAt;
             totals.Kind = o.Kind;
             totals.OrderNo = o.No;
 
@@ -473,7 +473,7 @@ public sealed class OfflineOrders
             st.Outbox.Add(new OutboxBill
             {
                 ClientRef = "till-" + Guid.NewGuid().ToString("N"),
-                Owner = OwnerId(), Kind = o.Kind, Label = o.Label, At = now_, BillNo = billNo, Lines = [.. o.Live.Select(Copy)],
+                Owner = OwnerId(), Kind = o.Kind, Label = o.Label, At = billedAt, BillNo = billNo, Lines = [.. o.Live.Select(Copy)],
                 DiscountKind = discountKind, DiscountValue = discountValue, ServicePct = servicePct,
                 Payment = new Payment { Method = method, Splits = splits, Received = received, PaidNow = payment.PaidNow, PaidWith = payment.PaidWith },
                 Customer = cust, Total = totals.GrandTotal,

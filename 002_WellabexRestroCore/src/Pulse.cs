@@ -43,7 +43,7 @@ public sealed class PulseKot
     };
 }
 
-/// <summary>An unbilled, unvoided order column on the wire (USER RULE 36). USER RULE 20: NO
+/// <summary>An unbilled, unvoided order column on the wire. NO
 /// order total here — Items/Food count what is still owed, Where/Dishes are the words for it.</summary>
 public sealed class PulseOrder
 {
@@ -107,8 +107,8 @@ public sealed class PlanOffer
     public double Rate { get; set; }
 }
 
-/// <summary>shared/subscription-payments.js normalises each stored row behind every answer (USER
-/// RULE 24): Data as a FLAT {id, plan, paymentId, amount}, the dates only when the writer has
+/// <summary>shared/subscription-payments.js normalises each stored row behind every answer:
+/// Data as a FLAT {id, plan, paymentId, amount}, the dates only when the writer has
 /// them — older rows (the nightly sweeps) CARRY none, so they stay null.</summary>
 public sealed class PlanPayment
 {
@@ -127,7 +127,7 @@ public sealed class PlanPayment
 
 /// <summary>routes/subscription.js planState answer when the client is EXISTING — the end date,
 /// the plan-type, the offer and the pay-history ride it together, so one open of day 365 / plan
-/// 2-year reads every figure without a second request (USER RULE 10: the client reads, never figures).</summary>
+/// 2-year reads every figure without a second request (the client reads, never figures).</summary>
 public sealed class PlanAnswer
 {
     public bool Success { get; set; }
@@ -168,7 +168,7 @@ public sealed class PlanPaid
 }
 
 /// <summary>Display words, ported verbatim from restaurant-billing.html — the core words a
-/// waiter says are composed HERE so a C# heart names a column the way the web heart did (USER RULE 20).</summary>
+/// waiter says are composed HERE so a C# heart names a column the way the web heart did.</summary>
 public static class Names
 {
     public static string OrderTitle(string kind, int tableNo, int no, string label = "")
@@ -198,7 +198,7 @@ public static class Names
         string.Join(", ", lines.Select(l => $"{Fmt.Qty(l.Qty)} {l.Name}{(string.IsNullOrWhiteSpace(l.Variant) ? "" : " (" + l.Variant + ")")}"));
 }
 
-/// <summary>A bill cut while the shop's server was out of reach (USER RULE 35 — the one place a
+/// <summary>A bill cut while the shop's server was out of reach (the one place a
 /// total EXISTS locally): posted verbatim to /restaurant/bill when a heart next reaches one, who
 /// HOLDS THE PEN on the bill number — so Client/waiter0.7/bill/save.js re-files the local row.</summary>
 public sealed class OutboxBill
