@@ -39,12 +39,12 @@ public partial class MainWindow : Window
         maxButton.Content = WindowState == WindowState.Maximized ? "\uE923" : "\uE922";
         maxButton.ToolTip = WindowState == WindowState.Maximized ? "Restore" : "Maximise";
         if (WindowState != WindowState.Maximized) { root.Margin = new Thickness(0); return; }
-        var height = GetSystemMetrics(32) + GetSystemMetrics(92);   // resize frame + padded border
+        var frame = GetSystemMetrics(32) + GetSystemMetrics(92);   // resize frame + padded border
         // Falls back to GetDpi when there is no presentation source yet.
         var dpi = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice.M11 ?? VisualTreeHelper.GetDpi(this).DpiScaleX;
         // The metrics are device pixels; divide by the scale to get WPF units. For example, 8 px
         // at scale 1.5 gives an inset of about 5.3. A zero scale is treated as 1.
-        var inset = height / (dpi <= 0 ? 1 : dpi);
+        var inset = frame / (dpi <= 0 ? 1 : dpi);
         root.Margin = new Thickness(inset);
     }
 

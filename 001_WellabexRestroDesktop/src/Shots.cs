@@ -355,17 +355,17 @@ internal static class Shots
                     await Snap($"38-rail-{(int)height}", 500);
                     // Each RailState value is taken here as reported: whether the rail tightened,
                     // whether every page fits, whether Settings is still there, and why.
-                    var (tight, mine, cut, reason) = mv.RailState();
-                    if (!cut) Faults.Add($"at {height} high, Settings is cut off the rail ({reason})");
-                    if (allMust && !mine) Faults.Add($"at {height} high, not every page fits the rail ({reason})");
+                    var (tight, allFit, settingsIn, reason) = mv.RailState();
+                    if (!settingsIn) Faults.Add($"at {height} high, Settings is cut off the rail ({reason})");
+                    if (allMust && !allFit) Faults.Add($"at {height} high, not every page fits the rail ({reason})");
                     if (!tight) Faults.Add($"at {height} high, the rail did not tighten ({reason})");
                 }
                 // The height is put back to 900, and what follows checks that the rail recovers.
                 w.Height = 900;
                 await Task.Delay(400);
-                var (tightBig, mineBig, cutBig, reasonBig) = mv.RailState();
-                if (!mineBig || !cutBig)
-                    Faults.Add($"back at 900 high, not every page fits the rail (tight {tightBig}, every page {mineBig}, Settings {cutBig}; {reasonBig})");
+                var (tightBig, allFitBig, settingsInBig, reasonBig) = mv.RailState();
+                if (!allFitBig || !settingsInBig)
+                    Faults.Add($"back at 900 high, not every page fits the rail (tight {tightBig}, every page {allFitBig}, Settings {settingsInBig}; {reasonBig})");
             }
             else Faults.Add("the main view was not found for the rail check");
 
@@ -674,7 +674,7 @@ internal static class Shots
         Check(Focused() == "tableBox", "the floor showed without the table box having the keys");
 
         // Typing a number goes in the table box whichever button has the keys, and Esc clears it.
-        if (Find(w, "tableList") is { } codes && FirstButton(codes) is { } some) some.Focus();
+        if (Find(w, "tableList") is { } tableList && FirstButton(tableList) is { } some) some.Focus();
         await Idle(150);
         TypeText("5");
         await Idle(150);
@@ -842,7 +842,7 @@ internal static class Shots
         }
 
         static double QtyOf(OrderVM o) =>
-            o.Cart.Where(c => c.Line.Name == "Paneer Tikka" && c.Line.Variant == "Full").Sum(c => (double)c.Line.Qty);
+            o.Cart.Where(c => c.Line.Name == "Paneer Tikka" && c.Line.Variant == "Full").Sum(c => c.Line.Qty);
     }
 
     /// <summary>A visible element on the screen, by name; null when it is not there.</summary>
@@ -899,7 +899,7 @@ internal static class Shots
             var c = VisualTreeHelper.GetChild(root, i);
             // Only the visual tree is searched, so an element inside a closed popup or on a page
             // not yet loaded is not found.
-            if (c is T took) return took;
+            if (c is T found) return found;
             if (FindIn<T>(c) is { } deeper) return deeper;
         }
         return null;
@@ -914,7 +914,7 @@ internal static class Shots
         // draws only the visual it is handed. The window's own background would be missing, which
         // is why a backdrop is drawn first. The content must be a FrameworkElement, or this cast
         // throws and Snap records the picture as not taken.
-        var ui = (FrameworkElement)((ContentControl)w).Content;
+        var ui = (FrameworkElement)w.Content;
         ui.UpdateLayout();
         var width = (int)Math.Max(1, ui.ActualWidth);
         var height = (int)Math.Max(1, ui.ActualHeight);

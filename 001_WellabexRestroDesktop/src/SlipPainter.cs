@@ -162,8 +162,8 @@ internal static class SlipPainter
             var fit = Math.Min(dots * 0.46 / image.PixelWidth, (dots <= 400 ? 120.0 : 150) / image.PixelHeight);
             var tw = Math.Max(1, (int)(image.PixelWidth * fit));
             var th = Math.Max(1, (int)(image.PixelHeight * fit));
-            var fetch = new FormatConvertedBitmap(image, PixelFormats.Pbgra32, null, 0);
-            var resized = new TransformedBitmap(fetch, new ScaleTransform((double)tw / image.PixelWidth, (double)th / image.PixelHeight));
+            var converted = new FormatConvertedBitmap(image, PixelFormats.Pbgra32, null, 0);
+            var resized = new TransformedBitmap(converted, new ScaleTransform((double)tw / image.PixelWidth, (double)th / image.PixelHeight));
             var pixels = new FormatConvertedBitmap(resized, PixelFormats.Pbgra32, null, 0);
             // The read-back size comes from the converted bitmap, not the computed one, so the
             // buffer and stride match what CopyPixels actually returns.

@@ -21,13 +21,13 @@ internal sealed class SealedTokens : ITokenStore
     private readonly object gate = new();   // the api's refresh may save from the thread pool
     private string? access, refresh;
 
-    private static string File_ => Paths.Of("tokens.bin");
+    private static string TokenFile => Paths.Of("tokens.bin");
 
     public SealedTokens()
     {
         try
         {
-            var pair = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(File_), null, DataProtectionScope.CurrentUser)).Split('\n');
+            var pair = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(TokenFile), null, DataProtectionScope.CurrentUser)).Split('\n');
             if (pair.Length == 2) (access, refresh) = (pair[0], pair[1]);
         }
         catch { }
@@ -41,7 +41,7 @@ internal sealed class SealedTokens : ITokenStore
         lock (gate)
         {
             (this.access, this.refresh) = (access, refresh);
-            try { File.WriteAllBytes(File_, ProtectedData.Protect(Encoding.UTF8.GetBytes(access + "\n" + refresh), null, DataProtectionScope.CurrentUser)); }
+            try { File.WriteAllBytes(TokenFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(access + "\n" + refresh), null, DataProtectionScope.CurrentUser)); }
             catch (Exception e) { Log.Write("tokens not saved", e); }
         }
     }
@@ -51,7 +51,7 @@ internal sealed class SealedTokens : ITokenStore
         lock (gate)
         {
             access = refresh = null;
-            try { File.Delete(File_); }
+            try { File.Delete(TokenFile); }
             catch (Exception e) { Log.Write("tokens not deleted", e); }
         }
     }

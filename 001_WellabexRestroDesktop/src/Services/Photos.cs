@@ -137,13 +137,13 @@ internal static class Photos
     {
         // An empty path has no picture, and null makes the entry fall back to its text.
         if (string.IsNullOrWhiteSpace(path)) return null;
-        bool framework = path.StartsWith("pack://", StringComparison.Ordinal);
+        bool shipped = path.StartsWith("pack://", StringComparison.Ordinal);
         // This returns before caching, so demo entries never fill the cache.
-        if (Hub.Demo && !framework) return null;   // a sample entry; it keeps its text
+        if (Hub.Demo && !shipped) return null;   // a sample entry; it keeps its text
         // A picture that ships with the app is addressed as one, not under the
         // address of the operation, so it is taken before that address is
         // needed; everything else is still a file at the back door.
-        string link = framework ? path : Hub.I.Url(path);
+        string link = shipped ? path : Hub.I.Url(path);
         // The decode width is part of the key because the same address at another width is a
         // different bitmap.
         string key = link + "@" + width;

@@ -9,7 +9,7 @@ namespace Wellabex.Restro.Desktop.ViewModels;
 // One style card in the digital menu's QR design picker: its preview picture and whether it is the chosen one.
 internal sealed partial class DesignCard(QrDesigns.Style style,DigitalMenuVM owner):ObservableObject
 {
- DigitalMenuVM pm=owner;
+ DigitalMenuVM menu=owner;
  public QrDesigns.Style Style{get;}=style;
  public string Name=>Style.Label;
  [ObservableProperty]ImageSource? picture;
@@ -18,5 +18,5 @@ internal sealed partial class DesignCard(QrDesigns.Style style,DigitalMenuVM own
  /// Setting the owner's Design to this card is what marks it chosen. The On flag itself is left to
  /// the owner.
  /// </summary>
- [RelayCommand]void Pick()=>pm.Design=this;
+ [RelayCommand]void Pick()=>menu.Design=this;
 }

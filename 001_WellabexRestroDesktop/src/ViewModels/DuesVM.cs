@@ -27,21 +27,21 @@ internal sealed class DueRow
 /// <summary>One live bill of the person open: what it was, and what is still open on it.</summary>
 internal sealed class DueBillRow
 {
-    private readonly DueBill pt;
-    public DueBillRow(DueBill b) { pt = b; Bill = pt; }
+    private readonly DueBill bill;
+    public DueBillRow(DueBill b) { bill = b; Bill = bill; }
     public DueBill Bill { get; }
-    public string Title => pt.BillNo + " · " + Fmt.Day(pt.At);
-    public string Total => Fmt.Rupees(pt.Total);
-    public string Udhaar => Fmt.Rupees(pt.Udhaar);
-    public string Paid => pt.Paid > 0 ? Fmt.Rupees(pt.Paid) : "—";
+    public string Title => bill.BillNo + " · " + Fmt.Day(bill.At);
+    public string Total => Fmt.Rupees(bill.Total);
+    public string Udhaar => Fmt.Rupees(bill.Udhaar);
+    public string Paid => bill.Paid > 0 ? Fmt.Rupees(bill.Paid) : "—";
     /// <summary>
     /// Must agree with Open below and with CanCollect, or a row could read "Paid" while still
     /// counted as open.
     /// </summary>
-    public string Due => pt.Due > 0.004 ? Fmt.Rupees(pt.Due) : "Paid";
-    public bool Open => pt.Due > 0.004;
-    public string Back => string.Join("  ·  ", pt.Collections.Select(c => $"{Fmt.Rupees(c.Amount)} {Fmt.Method(c.Method)} {Fmt.Day(c.At)}"));
-    public bool HasBack => pt.Collections.Count > 0;
+    public string Due => bill.Due > 0.004 ? Fmt.Rupees(bill.Due) : "Paid";
+    public bool Open => bill.Due > 0.004;
+    public string Back => string.Join("  ·  ", bill.Collections.Select(c => $"{Fmt.Rupees(c.Amount)} {Fmt.Method(c.Method)} {Fmt.Day(c.At)}"));
+    public bool HasBack => bill.Collections.Count > 0;
 }
 
 internal sealed partial class DuesVM : ObservableObject

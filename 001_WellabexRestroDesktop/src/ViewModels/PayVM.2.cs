@@ -439,8 +439,8 @@ internal sealed partial class PayVM : ObservableObject
             {
                 // The flag is true whenever the cashier took cash today: plain cash, the cash part
                 // of a split, or cash money down on udhaar.
-                var coin = Method == "cash" || Method == "split" || (Method == "credit" && PaidWith == "cash" && Num(PaidNow) > 0);
-                try { await Hub.I.Printer.Bill(Hub.I.Me?.Outlet, done.Bill, owner.Title, coin); }
+                var cash = Method == "cash" || Method == "split" || (Method == "credit" && PaidWith == "cash" && Num(PaidNow) > 0);
+                try { await Hub.I.Printer.Bill(Hub.I.Me?.Outlet, done.Bill, owner.Title, cash); }
                 catch (Exception x) { ShellVM.I.Say("Settled — not printed: " + x.Message + " (Bills → print again)"); }
             }
 

@@ -14,7 +14,7 @@ namespace Wellabex.Restro.Desktop.ViewModels;
 /// and the amounts.</summary>
 internal sealed class QrLine(QrOrderRow r, bool oneDay)
 {
-    private bool rc = oneDay;
+    private bool oneDayRange = oneDay;
     public QrOrderRow Row { get; } = r;
     public string Id => Row.Id;
     /// <summary>
@@ -45,7 +45,7 @@ internal sealed class QrLine(QrOrderRow r, bool oneDay)
     /// <summary>A live order in one line: how many items, what they are worth, and when it was ordered.</summary>
     public string LiveWords => $"{Fmt.Qty(Row.Items)} items  ·  {Fmt.Rupees(Row.Food)}  ·  ordered {QrOrdersVM.Ago(Row.GuestAt)}";
     /// <summary>Past — when, what became of it and its first dishes. A range longer than a day shows the date.</summary>
-    public string PastWords => string.Join("  ·  ", new[] { QrOrdersVM.When(Row.GuestAt, rc), State, string.Join(", ", Row.GuestDishes.Take(3)) }.Where(s => s.Length > 0));
+    public string PastWords => string.Join("  ·  ", new[] { QrOrdersVM.When(Row.GuestAt, oneDayRange), State, string.Join(", ", Row.GuestDishes.Take(3)) }.Where(s => s.Length > 0));
     public bool Billed => Row.State == "billed";
     public string PastAmount => Fmt.Rupees(Billed ? Row.Total : Row.GuestFood);
 }
@@ -114,7 +114,7 @@ internal sealed partial class QrOrdersVM : ObservableObject
         // so a slow answer never overwrites fresher lists, errors or the loading flag.
         int mine = ++loadNo;
         var (from, to) = Periods.Range(Range);
-        SpanText = from == to ? rd(from) : rd(from) + " – " + rd(to);
+        SpanText = from == to ? DateText(from) : DateText(from) + " – " + DateText(to);
         // The spinner shows only when every list is empty; a reload over existing lines keeps them
         // on screen instead of flashing blank.
         Loading = Waiting.Count + Live.Count + Past.Count == 0;
@@ -238,5 +238,5 @@ internal sealed partial class QrOrdersVM : ObservableObject
     /// A range longer than a day formats the time in Fmt.InIst with a date, e.g. "5 Mar, 14:30".
     /// </summary>
     internal static string When(string iso, bool oneDay) => string.IsNullOrEmpty(iso) ? "" : oneDay ? Fmt.Time(iso) : Fmt.InIst(Fmt.At(iso)).ToString("d MMM, HH:mm", System.Globalization.CultureInfo.InvariantCulture);
-    internal static string rd(DateOnly d) => d.ToString("d MMM yyyy", CultureInfo.InvariantCulture);
+    internal static string DateText(DateOnly d) => d.ToString("d MMM yyyy", CultureInfo.InvariantCulture);
 }

@@ -995,19 +995,19 @@ internal sealed partial class ReportsVM : ObservableObject
     /// <summary>One line: only the time when the span is a single day, the date and the time otherwise.</summary>
     static AuditLine LineOf(AuditRow a, bool oneDay)
     {
-        string When;
+        string when;
         if (string.IsNullOrEmpty(a.At))
         {
-            When = "";
+            when = "";
         }
         else if (oneDay)
         {
-            When = Fmt.Time(a.At);
+            when = Fmt.Time(a.At);
         }
         else
         {
             var d = Fmt.InIst(Fmt.At(a.At));
-            When = d.ToString("d MMM, HH:mm", CultureInfo.InvariantCulture);
+            when = d.ToString("d MMM, HH:mm", CultureInfo.InvariantCulture);
         }
 
         // A named owner shows without the role; a line with no name shows "Owner" only for the
@@ -1015,7 +1015,7 @@ internal sealed partial class ReportsVM : ObservableObject
         var who = a.By.Name.Length > 0
             ? a.By.Name + (a.By.Role.Length > 0 && a.By.Role != "owner" ? " (" + a.By.Role + ")" : "")
             : a.By.Role == "owner" ? "Owner" : "";
-        return new AuditLine(When, who, a.What, a.Amount is { } v ? Fmt.Rupees(v) : "", a.Kind, ToneOf(a.Kind));
+        return new AuditLine(when, who, a.What, a.Amount is { } v ? Fmt.Rupees(v) : "", a.Kind, ToneOf(a.Kind));
     }
 
     async Task LoadAudit(int mine, bool more)

@@ -686,19 +686,19 @@ internal sealed partial class SettingsVM : ObservableObject
 			// The last argument is true when the numbers go on rather than restart.
 			ResetAnswer a = await Hub.I.Api.ResetData(sales ? "sales" : "all", DataPassword, Word, !RestartNumbers);
 			// A kind the server didn't report counts as 0.
-			int sw(string k) => a.Cleared.TryGetValue(k, out int n) ? n : 0;
+			int Cleared(string k) => a.Cleared.TryGetValue(k, out int n) ? n : 0;
 			// The orders on the floor and the open tabs are gone from the server's record.
 			main.DropAllTabs();
 			// The reset has already happened by this point. A failed reload here is skipped so the
 			// success message still shows.
 			try { await Hub.I.LoadMenu(); } catch (ApiException) { }
-			try { Me me = await Hub.I.LoadMe(); main.Me = me; } catch (ApiException) { }
+			try { main.Me = await Hub.I.LoadMe(); } catch (ApiException) { }
 			Hub.I.Tell("orders");
 			Hub.I.LoadToday();
 			DataPassword = "";
 			DataWord = "";
 			DataSaid = sales
-				? $"Test bills cleared: {sw("bills")} {(sw("bills") == 1 ? "bill" : "bills")}, {sw("orders")} {(sw("orders") == 1 ? "order" : "orders")}" + (a.StockPutBack > 0 ? "; the stock they took is back." : ".")
+				? $"Test bills cleared: {Cleared("bills")} {(Cleared("bills") == 1 ? "bill" : "bills")}, {Cleared("orders")} {(Cleared("orders") == 1 ? "order" : "orders")}" + (a.StockPutBack > 0 ? "; the stock they took is back." : ".")
 				: $"All data deleted: {a.Total} records.";
 			ShellVM.I.Say(DataSaid);
 			// Counting again shows what is left after the reset.

@@ -20,7 +20,7 @@ internal sealed partial class StaffVM : ObservableObject {
         Hub.I.Changed += k => { if (k == "staff") _ = Load(); };
 
     private StaffMember? editing;
-    private string EditingName = "";
+    private string editingName = "";
 
     public string OwnerPhone => Hub.I.Me?.User.Phone ?? "";
     public string HowWords =>
@@ -97,7 +97,7 @@ internal sealed partial class StaffVM : ObservableObject {
         : Jobs.Of(Job)?.Line ?? "";
     public string BillsLine => WaiterBills ? "Settles the bill and takes the money" : "Only takes orders";
     public bool IsWaiter => Job == "waiter";
-    public string FormTitle => IsNew ? "A new login" : EditingName;
+    public string FormTitle => IsNew ? "A new login" : editingName;
     public string PasswordLabel => IsNew ? "Password" : "New password";
     public string PasswordHint => IsNew ? "At least 4 characters" : "Leave blank to keep it";
 
@@ -120,7 +120,7 @@ internal sealed partial class StaffVM : ObservableObject {
     [RelayCommand]
     public void New() {
         editing = null;
-        EditingName = EName = EPhone = EPassword = Discount = Said = "";
+        editingName = EName = EPhone = EPassword = Discount = Said = "";
         // A new login starts as a waiter who settles bills, switched on, with no discount ceiling.
         Job = "waiter";
         WaiterBills = true;
@@ -134,7 +134,7 @@ internal sealed partial class StaffVM : ObservableObject {
         if (r == null) return;
         var s = r.Item;
         editing = s;
-        EditingName = EName = s.Name;
+        editingName = EName = s.Name;
         EPhone = s.Phone;
         EPassword = "";
         // A role the registry does not know opens as a waiter, so one job is always chosen in the

@@ -18,13 +18,13 @@ internal sealed partial class SupplierRow : ObservableObject
         get
         {
             const string sep = "  ·  ";
-            string first = Item.Supplies;
+            string supplies = Item.Supplies;
             string phone = Item.Phone;
             // A count of zero or less adds nothing, so no stray separator appears.
             string bills = Item.Bills <= 0 ? "" : $"{Item.Bills} {(Item.Bills == 1 ? "bill" : "bills")}";
             // Empty parts are dropped so separators only sit between shown values, for example
             // "Vegetables  ·  2 bills" when there is no phone.
-            return string.Join(sep, new[] { first, phone, bills }.Where(x => x.Length > 0));
+            return string.Join(sep, new[] { supplies, phone, bills }.Where(x => x.Length > 0));
         }
     }
 
@@ -58,11 +58,11 @@ internal sealed class SupplierBillRow
         get
         {
             const string sep = "  ·  ";
-            string line = SuppliersVM.DayText(b.Date);
+            string day = SuppliersVM.DayText(b.Date);
             // The rate is added only when it is set and above zero, e.g. "GST ₹90 at 18%".
             string tax = b.Gst > 0 ? "GST " + Fmt.Rupees(b.Gst) + (b.GstRate is > 0 and var r ? " at " + Fmt.Pct(r) + "%" : "") : "";
             string items = b.Items.Count == 0 ? "" : $"{b.Items.Count} {(b.Items.Count == 1 ? "item" : "items")}";
-            return string.Join(sep, new[] { line, tax, items }.Where(x => x.Length > 0));
+            return string.Join(sep, new[] { day, tax, items }.Where(x => x.Length > 0));
         }
     }
 

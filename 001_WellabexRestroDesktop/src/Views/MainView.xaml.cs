@@ -56,12 +56,12 @@ public partial class MainView : UserControl
     private void FitRail()
     {
         double viewport = RailScroll.ViewportHeight;
-        var pages = ((Panel)RailList).Children.OfType<UIElement>().Count(e => e.Visibility == Visibility.Visible);
+        var pages = RailList.Children.OfType<UIElement>().Count(e => e.Visibility == Visibility.Visible);
         if (viewport <= 0 || pages == 0) return;
         // Measured only at level 0, since a tighter rail's height would understate a page's full
         // height and prevent loosening again.
-        if (railLevel == 0 && ((FrameworkElement)RailList).ActualHeight > 0)
-            fullPage = ((FrameworkElement)RailList).ActualHeight / pages;     // a page's height at full spacing
+        if (railLevel == 0 && RailList.ActualHeight > 0)
+            fullPage = RailList.ActualHeight / pages;     // a page's height at full spacing
         // Level 1 saves about 10 per page and level 2 takes what is left. With 9 pages at 68: room
         // of 612 or more is level 0, 522 up to 612 is level 1, below that level 2.
         int want = pages * fullPage <= viewport + 0.5 ? 0
@@ -82,11 +82,11 @@ public partial class MainView : UserControl
     /// Whether the rail is tightened, whether its pages fit the room, whether the settings
     /// button ends inside the window, and a line of the measurements behind them.
     /// </summary>
-    internal (bool Withdrawn, bool ThumbInBox, bool Clears, string Metrics) RailState()
+    internal (bool Tight, bool Fits, bool Clears, string Metrics) RailState()
     {
         // Forces layout first so the measurements reflect any pending refit.
         UpdateLayout();
-        bool held = ((FrameworkElement)RailList).ActualHeight <= RailScroll.ViewportHeight + 0.5;
+        bool held = RailList.ActualHeight <= RailScroll.ViewportHeight + 0.5;
         bool clear = false;
         if (RailSettings.IsVisible)
         {
@@ -95,7 +95,7 @@ public partial class MainView : UserControl
                 clear = RailSettings.TransformToAncestor(layoutHost).Transform(new Point(0, RailSettings.ActualHeight)).Y
                         <= layoutHost.ActualHeight + 0.5;   // the settings button's bottom edge against the window's content
         }
-        string metrics = $"room {RailScroll.ViewportHeight:0}, pages {((FrameworkElement)RailList).ActualHeight:0} high, a page {fullPage:0.#} at full spacing, level {railLevel}";
+        string metrics = $"room {RailScroll.ViewportHeight:0}, pages {RailList.ActualHeight:0} high, a page {fullPage:0.#} at full spacing, level {railLevel}";
         return (railTight, held, clear, metrics);
     }
 

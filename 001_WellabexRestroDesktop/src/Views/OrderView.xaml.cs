@@ -51,10 +51,10 @@ public partial class OrderView : UserControl
     // kept between 56 and 220.
     internal static (int Columns, double Height) Fitting(double width, int wanted)
     {
-        const double crowd = 220;
+        const double cardWidth = 220;
         // A pinned count outside 2 to 8, including 0, falls back to fitting by width; a 1000DIP
         // width gives 4 columns, and a 500DIP one still gets 3.
-        var columns = wanted >= 2 && wanted <= 8 ? wanted : Math.Clamp((int)(width / crowd), 3, 6);
+        var columns = wanted >= 2 && wanted <= 8 ? wanted : Math.Clamp((int)(width / cardWidth), 3, 6);
         // The 12 is taken off each card for its margin, so 1000DIP over 4 columns gives a 238 card
         // and a photo of 142.8, which rounds to 143.
         var card = width / columns - 12;
@@ -423,8 +423,8 @@ public partial class OrderView : UserControl
         if (Vm is not { } vm) return;
         await vm.Preview(what);
         // With the pay view up, focus its main button.
-        if (vm.Pay is { Looking: true } sights)
-            (sights.Look == "due" ? dueButton : settleButton).Focus();
+        if (vm.Pay is { Looking: true } pay)
+            (pay.Look == "due" ? dueButton : settleButton).Focus();
     }
 
     // Move focus once the tree has caught up - assigning a flag and focusing in the

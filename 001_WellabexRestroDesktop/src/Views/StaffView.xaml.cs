@@ -28,7 +28,7 @@ public partial class StaffView : UserControl
             bool typing = Keyboard.FocusedElement is TextBox || Keyboard.FocusedElement is PasswordBox;   // password boxes are not text boxes
             if (key == Key.F5) { e.Handled = true; await v.Load(); }
             // Esc and Enter act only while the form is open.
-            else if (key == Key.Insert) { e.Handled = true; v.New(); Later(); }
+            else if (key == Key.Insert) { e.Handled = true; v.New(); FocusFirstField(); }
             else if (key == Key.Escape && v.InForm) { e.Handled = true; v.Close(); Focus(); }
             else if (key == Key.Enter && v.InForm && Keyboard.FocusedElement is not Button && staffForm.IsKeyboardFocusWithin)
             {
@@ -48,7 +48,7 @@ public partial class StaffView : UserControl
     /// Runs at Loaded priority so the form opened by New has built its text boxes before the first
     /// one is searched for.
     /// </summary>
-    private void Later() => Dispatcher.InvokeAsync(() =>
+    private void FocusFirstField() => Dispatcher.InvokeAsync(() =>
     { var first = First(staffForm); if (first is not null) { first.Focus(); first.SelectAll(); } }, System.Windows.Threading.DispatcherPriority.Loaded);
     /// <summary>
     /// Depth-first, so the first visible text box in visual order wins; null when the form shows
