@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Wellabex.Restro.Desktop.ViewModels;
 
-/* Small view-models for Home. */
+/* Small view-models for the order screen. */
 internal sealed partial class CategoryItem(string id, string name, int count) : ObservableObject
 {
     public string Id { get; } = id;

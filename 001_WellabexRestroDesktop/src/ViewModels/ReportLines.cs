@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Wellabex.Restro.Desktop.ViewModels;
 
-// One item row on a bill. Pre-formatted strings keep the templates simple.
+// One row of the item-wise sales report. Pre-formatted strings keep the templates simple.
 internal sealed record ItemLine(string Kind, string Name, string Sub, string Qty, string Amount, string Share, string Veg = "");
 
 // One change-history line. All fields are pre-formatted for display.
