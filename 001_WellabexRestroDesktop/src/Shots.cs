@@ -530,13 +530,13 @@ internal static class Shots
         {
             await snap("45-digital-menu", 1500);   // the codes download: give them time
             if (dm.Designs.Any(d => d.Picture == null)) Faults.Add("a QR design was not drawn");
-            if (dm.Fors.Count != 13) Faults.Add($"the codes: the menu and 12 tables expected, {dm.Fors.Count}");
+            if (dm.Codes.Count != 13) Faults.Add($"the codes: the menu and 12 tables expected, {dm.Codes.Count}");
             // Step(2) moves two designs on from the first, to the third.
             dm.SizeKey = "story"; dm.Step(2);
             if (dm.Design?.Style.Key != "gold") Faults.Add("→ → did not pick the third design");
             await snap("46-digital-menu-story", 1200);
             // the stand's one, and the own-address box
-            dm.CodeFor = dm.Fors[1]; dm.SizeKey = "stand";
+            dm.CodeFor = dm.Codes[1]; dm.SizeKey = "stand";
             dm.EditSlugCommand.Execute(null);
             dm.ChangeDomainCommand.Execute(null);
             dm.DomainText = "menu.spiceroute.in";

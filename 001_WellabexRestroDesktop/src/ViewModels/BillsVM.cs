@@ -14,10 +14,10 @@ internal sealed partial class BillsVM : ObservableObject {
     readonly MainVM main;
 
     [ObservableProperty] bool loading;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Has))] BillItem? picked;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPicked))] BillItem? picked;
     [ObservableProperty] BitmapSource? paper;
 
-    public bool Has => Picked != null;
+    public bool HasPicked => Picked != null;
 
     public ObservableCollection<BillItem> Bills { get; } = new();
 

@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Wellabex.Restro.Core;
-using Printing = System.Windows.Controls.PrintDialog;
 
 namespace Wellabex.Restro.Desktop.ViewModels;
 
@@ -16,7 +15,7 @@ internal sealed partial class DigitalMenuVM : ObservableObject
 {
     public IReadOnlyList<QrDesigns.Size> Sizes => QrDesigns.Sizes;
     public ObservableCollection<DesignCard> Designs {get;} = [];
-    public ObservableCollection<CodeFor> Fors {get;} = [];
+    public ObservableCollection<CodeFor> Codes {get;} = [];
 
     [ObservableProperty] DesignCard design = null!;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SizeWords))] string sizeKey = "stand";
@@ -166,12 +165,12 @@ internal sealed partial class DigitalMenuVM : ObservableObject
 
         // The codes list is rebuilt; the "for" a card is printed for is kept if it still exists.
         var keep = CodeFor?.Id ?? "menu";
-        Fors.Clear();
-        Fors.Add(new("menu", "Menu", q.MenuUrl));
-        foreach (var t in q.Tables) Fors.Add(new(t.Id, t.Label, t.Url));
-        // Fors always holds at least the menu entry, so Fors[0] exists even when the outlet has no
+        Codes.Clear();
+        Codes.Add(new("menu", "Menu", q.MenuUrl));
+        foreach (var t in q.Tables) Codes.Add(new(t.Id, t.Label, t.Url));
+        // Codes always holds at least the menu entry, so Codes[0] exists even when the outlet has no
         // tables or the kept table was removed.
-        var pick = Fors.FirstOrDefault(f => f.Id == keep) ?? Fors[0];
+        var pick = Codes.FirstOrDefault(f => f.Id == keep) ?? Codes[0];
         // When the kept code is already the selected one, setting CodeFor again would not raise a
         // change, so the cards are redrawn here by hand; this also picks up a new logo, name or
         // address.
@@ -245,9 +244,9 @@ internal sealed partial class DigitalMenuVM : ObservableObject
 
     // The system printer dialog — every printer this PC knows, the paper it offers, where
     // it can print to. null if it was cancelled.
-    private static Printing? Printer()
+    private static PrintDialog? Printer()
     {
-        var dlg = new Printing {UserPageRangeEnabled = false};
+        var dlg = new PrintDialog {UserPageRangeEnabled = false};
         return dlg.ShowDialog() == true ? dlg : null;
     }
 
@@ -273,7 +272,7 @@ internal sealed partial class DigitalMenuVM : ObservableObject
         string design = Design.Style.Key;
         // Every code, the menu's included, uses the same logo and outlet name. The count in the
         // title covers tables only; the page count is reported after printing.
-        var all = Fors.Select(f => new QrDesigns.Info(q.Name, f.Label, f.Url, logo)).ToList();
+        var all = Codes.Select(f => new QrDesigns.Info(q.Name, f.Label, f.Url, logo)).ToList();
         Print("QR " + Design.Name + " — menu and " + q.Tables.Count + " tables",
               p => QrDesigns.Banners(design, Size, all, p));
     }

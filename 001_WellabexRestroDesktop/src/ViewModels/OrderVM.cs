@@ -445,7 +445,7 @@ sealed partial class OrderVM : ObservableObject
 
     /// <summary>The second button, beside the one that takes the order further: the
     /// cart goes up without a slip.</summary>
-    [RelayCommand] async Task Other() { if (HasCart) await Send(false); }
+    [RelayCommand] async Task AddWithoutKot() { if (HasCart) await Send(false); }
 
     /// <summary>Uploads the cart, and sends the kitchen the slip.</summary>
     [RelayCommand] public async Task Kot() { if (HasCart) await Send(true); }
