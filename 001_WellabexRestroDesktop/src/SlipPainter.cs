@@ -80,8 +80,8 @@ internal static class SlipPainter
         var pics = lines.Select(l => l.Pic is null ? null : Paint([l.Pic], dots).picture).ToList();
         // A line's height is either its picture's height or the em times a factor; double-height
         // sizes take about twice a normal line.
-        var lines_h = lines.Select((l, i) => pics[i]?.PixelHeight ?? em * (l.Size is R.Size.Tall or R.Size.Big ? 2.1 : 1.15)).ToList();
-        var height = Math.Max(1, (int)Math.Ceiling(lines_h.Sum() + 20));
+        var lineHeights = lines.Select((l, i) => pics[i]?.PixelHeight ?? em * (l.Size is R.Size.Tall or R.Size.Big ? 2.1 : 1.15)).ToList();
+        var height = Math.Max(1, (int)Math.Ceiling(lineHeights.Sum() + 20));
         var drawing = new DrawingVisual();
         using (var dc = drawing.RenderOpen())
         {
@@ -91,7 +91,7 @@ internal static class SlipPainter
             {
                 var l = lines[i];
                 // A picture line carries its own raster: print what is printed.
-                if (pics[i] is { } pic) { dc.DrawImage(pic, new Rect(0, y, pic.PixelWidth, pic.PixelHeight)); y += lines_h[i]; continue; }
+                if (pics[i] is { } pic) { dc.DrawImage(pic, new Rect(0, y, pic.PixelWidth, pic.PixelHeight)); y += lineHeights[i]; continue; }
                 if (l.Text.Length > 0)
                 {
                     var sx = l.Size == R.Size.Big ? 2.0 : 1;
@@ -104,11 +104,11 @@ internal static class SlipPainter
                     // The text is scaled from its own origin and placed by its bottom, so widened
                     // text sits on the line's baseline. Negative x is clamped so overlong lines
                     // start at the left edge.
-                    dc.PushTransform(new MatrixTransform(sx, 0, 0, sy, Math.Max(0, x), y + lines_h[i] - text.Height * sy));
+                    dc.PushTransform(new MatrixTransform(sx, 0, 0, sy, Math.Max(0, x), y + lineHeights[i] - text.Height * sy));
                     dc.DrawText(text, new Point(0, 0));
                     dc.Pop();
                 }
-                y += lines_h[i];
+                y += lineHeights[i];
             }
         }
         var target = new RenderTargetBitmap(dots, height, 96, 96, PixelFormats.Pbgra32);
